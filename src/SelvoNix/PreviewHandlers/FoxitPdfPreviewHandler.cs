@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using SelvoNix.ManagedPreviewHandler;
 using System.Runtime.InteropServices;
@@ -57,6 +58,13 @@ namespace SelvoNix.PreviewHandlers
             {
                 // AxHost calls this once the ActiveX control exists.
                 ocx = GetOcx();
+            }
+
+            public void OpenFile(string path)
+            {
+                // The control takes its licence once it exists, before it opens a file.
+                ocx.GetType().InvokeMember("UnLockActiveX", BindingFlags.InvokeMethod, null, ocx, new object[] { LicenseKey, LicenseChecksum });
+                ocx.GetType().InvokeMember("OpenFile", BindingFlags.InvokeMethod, null, ocx, new object[] { path, "" });
             }
         }
 
