@@ -155,7 +155,7 @@ namespace SelvoNix.ManagedPreviewHandler
             string clsid = type.GUID.ToString("B");
             Registry.ClassesRoot.DeleteSubKeyTree(handler.Extension + @"\shellex\" + typeof(IPreviewHandler).GUID.ToString("B"), false);
             Registry.ClassesRoot.DeleteSubKeyTree(@"AppID\" + handler.AppId, false);
-            Registry.LocalMachine.CreateSubKey(HandlersKey).DeleteValue(clsid, false);
+            Registry.LocalMachine.OpenSubKey(HandlersKey, true)?.DeleteValue(clsid, false);
         }
 
         [DllImport("user32.dll")]
