@@ -15,7 +15,7 @@ namespace SelvoNix.PreviewHandlers
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
     [ProgId("SelvoNix.PreviewHandlers.FoxitPdfPreviewHandler")]
-    public sealed partial class FoxitPdfPreviewHandler : FileBasedPreviewHandler
+    public sealed class FoxitPdfPreviewHandler : FileBasedPreviewHandler
     {
         /// <summary>
         /// Each preview gets a new PdfPreviewControl.
@@ -42,7 +42,7 @@ namespace SelvoNix.PreviewHandlers
             }
         }
 
-        private partial class PdfActiveXHost : AxHost
+        private class PdfActiveXHost : AxHost
         {
             private object ocx;
 
